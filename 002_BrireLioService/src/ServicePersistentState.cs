@@ -39,7 +39,10 @@ public sealed record ServicePersistentState(
     DateTimeOffset? ActiveStableSince = null,
     PendingPairingState? PendingPairing = null,
     string? BootId = null,
-    string? RebootMarker = null)
+    string? RebootMarker = null,
+    DateTimeOffset? PendingInstallationExpiresAt = null,
+    string? ProfileSigningKeyId = null,
+    string? ProfileSigningPublicKey = null)
 {
     /// <summary>
     /// Shared single instance with every optional field at its default, zero sequences and null

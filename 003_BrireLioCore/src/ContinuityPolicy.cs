@@ -129,6 +129,27 @@ public sealed class ConnectionContinuity
     /// Blocked is excluded by IsCurrentDesired, so nothing advances until RequestConnect.
     /// </summary>
     public void Block() { lock (sync) value = value with { Generation = value.Generation + 1, DesiredConnected = false, ProtectionEngaged = true, Phase = ContinuityPhase.Blocked, RetryAttempt = 0, ExecuteAt = null, LastFullFlowAt = null, ConsecutiveHealthFailures = 0 }; }
+    /// <summary>
+    /// Re-adopts a running, revalidated tunnel on routeKey: the continuity becomes Connected for the
+    /// current desire under a new generation with a fresh full-flow time. A link already Connected
+    /// keeps its generation and health history, and Blocked stays blocked until RequestConnect.
+    /// </summary>
+    public void Attach(string routeKey)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(routeKey);
+        lock (sync)
+        {
+            if (value.Phase == ContinuityPhase.Blocked || value.DesiredConnected && value.Phase == ContinuityPhase.Connected) return;
+            value = value with { Generation = value.Generation + 1, DesiredConnected = true, ProtectionEngaged = true, Phase = ContinuityPhase.Connected, RetryAttempt = 0, ExecuteAt = null, LastFullFlowAt = DateTimeOffset.UtcNow, ConsecutiveHealthFailures = 0 };
+        }
+    }
+    /// <summary>
+    /// Returns the profile that stays current when both a current and a candidate profile are held:
+    /// a candidate that is not the accepted authority profile is still unproven, so current stays;
+    /// a candidate equal to the authority profile is promoted.
+    /// </summary>
+    public static string CandidatePromotion(bool candidateDiffersFromAuthority, string current, string candidate) =>
+        candidateDiffersFromAuthority ? current : candidate;
     public bool IsCurrent(long generation) { lock (sync) return value.Generation == generation; }
     /// <summary>
     /// Called only while sync is held.

@@ -14,7 +14,10 @@ public enum PipeCommandKind
     GetDiagnostics,
     SubmitDiagnosticReport,
     RedeemPromo,
-    Pair
+    Pair,
+    Refresh,
+    PollPairing,
+    AllowDirect
 }
 
 public sealed record PipeRequest(

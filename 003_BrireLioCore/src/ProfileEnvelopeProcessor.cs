@@ -62,7 +62,7 @@ public static class ProfileEnvelopeProcessor
             throw new InvalidOperationException("profile_encryption_unsupported");
         var profileKey = keyUnwrapper.UnwrapProfileKey(Base64Url.Decode(encryption.GetProperty("encrypted_key").GetString() ?? string.Empty));
         // Only a 32-byte key, the AES-256 size, is accepted.
-        if (profileKey.Length != AesGcm.KeyByteSizes.MaxSize)
+        if (profileKey.Length != 32)
             throw new InvalidOperationException("profile_key_invalid");
 
         var combined = Base64Url.Decode(encryption.GetProperty("ciphertext").GetString() ?? string.Empty);

@@ -16,7 +16,11 @@ public sealed record RouteCandidate(
     DateTimeOffset? RouteValidUntil = null,
     string DisplayName = "",
     bool Bypass = false,
-    string CountryCode = "");
+    string CountryCode = "")
+{
+    /// <summary>A route without RouteValidUntil never expires; otherwise it lapses at that instant.</summary>
+    public bool EligibleAt(DateTimeOffset time) => RouteValidUntil is null || RouteValidUntil > time;
+}
 
 public sealed class RouteRuntime
 {

@@ -21,4 +21,11 @@ public sealed record SubscriptionSummary(
     IReadOnlyList<string>? AvailableRoutes = null,
     bool KillSwitchEnabled = false,
     IReadOnlyList<RouteChoiceSummary>? AvailableRouteChoices = null,
-    bool AutoStartEnabled = false);
+    bool AutoStartEnabled = false,
+    string? StableUserInfo = null,
+    string? StableLabel = null,
+    DateTimeOffset? ServiceExpiresAt = null,
+    DateTimeOffset? SignedPolicyExpiresAt = null,
+    long EntitlementSequence = 0,
+    DateTimeOffset? EntitlementValidUntil = null,
+    DateTimeOffset? ProfileValidUntil = null);
