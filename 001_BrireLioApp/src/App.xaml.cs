@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using BrireLio.Core;
 
@@ -31,8 +32,8 @@ public partial class App : System.Windows.Application
         StartupCommand = e.Args.Select(argument => argument.ToLowerInvariant()).FirstOrDefault() switch
         {
             "--connect" => PipeCommandKind.Connect,
-            "--disconnect-protected" => PipeCommandKind.DisconnectProtected,
-            "--refresh-profile" => PipeCommandKind.RefreshProfile,
+            "--disconnect-protected" => PipeCommandKind.Disconnect,
+            "--refresh-profile" => PipeCommandKind.Refresh,
             _ => null
         };
         instanceCoordinator = new AppInstanceCoordinator();
@@ -63,19 +64,19 @@ public partial class App : System.Windows.Application
             if (ActivationUri is not null && BrireLio.App.MainWindow.TryGetActivationToken(ActivationUri, out string activationToken))
                 request = new PipeRequest(
                     PipeProtocol.Version,
-                    PipeCommandKind.ActivateWithToken,
+                    PipeCommandKind.Activate,
                     activationToken);
             else if (StartTelegramPairing)
             {
                 using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(45));
                 PipeResponse snapshotResponse = await new NamedPipeServiceClient().SendAsync(
-                    new PipeRequest(PipeProtocol.Version, PipeCommandKind.GetSnapshot),
+                    new PipeRequest(PipeProtocol.Version, PipeCommandKind.GetState),
                     cancellation.Token);
                 // Pairing is started only while the subscription is not yet activated.
                 if (!snapshotResponse.Snapshot.Subscription.IsActivated)
                 {
                     PipeResponse pairingResponse = await new NamedPipeServiceClient().SendAsync(
-                        new PipeRequest(PipeProtocol.Version, PipeCommandKind.StartPairing),
+                        new PipeRequest(PipeProtocol.Version, PipeCommandKind.Pair),
                         cancellation.Token);
                     PairingView? pairing = pairingResponse.Pairing;
                     if (pairing is not null)
