@@ -53,36 +53,38 @@ public sealed partial class ClientCoordinator
     public ClientSnapshot Snapshot => state.Snapshot;
     public async Task<PipeResponse> ExecuteAsync(PipeRequest request, CancellationToken cancellationToken)
     {
-        if (request.Command == CommandKind.Connect)
+        if (request.Command == PipeCommandKind.Connect)
             return await StartExplicitConnectAsync(cancellationToken).ConfigureAwait(false);
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             switch (request.Command)
             {
-                case CommandKind.Activate:
-                    var parameters = request.Parameters ?? throw new InvalidOperationException("activation_token_required");
-                    var token = parameters.RootElement.TryGetProperty("activation_token", out var value)
-                        ? value.GetString() ?? throw new InvalidOperationException("activation_token_required")
-                        : throw new InvalidOperationException("activation_token_required");
+                case PipeCommandKind.Activate:
+                    var token = request.ActivationToken ?? throw new InvalidOperationException("activation_token_required");
                     return await ActivateAsync(token, cancellationToken).ConfigureAwait(false);
-                case CommandKind.BeginPairing: return await BeginPairingAsync(cancellationToken).ConfigureAwait(false);
-                case CommandKind.PollPairing: return await PollPairingAsync(cancellationToken).ConfigureAwait(false);
-                case CommandKind.Disconnect: return DisconnectProtected();
-                case CommandKind.AllowDirect: return AllowDirect();
-                case CommandKind.SetKillSwitch:
-                    if (request.Parameters?.RootElement.TryGetProperty("enabled", out var kill) is not true) throw new InvalidOperationException("kill_switch_setting_required");
-                    return SetKillSwitch(kill.GetBoolean());
-                case CommandKind.SetAutoStart:
-                    if (request.Parameters?.RootElement.TryGetProperty("enabled", out var autoStart) is not true) throw new InvalidOperationException("auto_start_setting_required");
-                    return SetAutoStart(autoStart.GetBoolean());
-                case CommandKind.SetRouteMode:
-                    if (request.Parameters?.RootElement.TryGetProperty("route_key", out var route) is not true) throw new InvalidOperationException("route_mode_required");
-                    return SetRouteMode(route.GetString() ?? throw new InvalidOperationException("route_mode_required"));
-                case CommandKind.Refresh: return await RefreshAsync(cancellationToken).ConfigureAwait(false);
-                case CommandKind.RedeemPromo:
-                    if (request.Parameters?.RootElement.TryGetProperty("promo_code", out var promo) is not true) throw new InvalidOperationException("promo_code_required");
-                    return await RedeemPromoAsync(promo.GetString() ?? throw new InvalidOperationException("promo_code_required"), cancellationToken).ConfigureAwait(false);
+                case PipeCommandKind.Pair: return await BeginPairingAsync(cancellationToken).ConfigureAwait(false);
+                case PipeCommandKind.PollPairing: return await PollPairingAsync(cancellationToken).ConfigureAwait(false);
+                case PipeCommandKind.Disconnect: return DisconnectProtected();
+                case PipeCommandKind.AllowDirect: return AllowDirect();
+                case PipeCommandKind.SetKillSwitch:
+                    if (request.KillSwitchEnabled is not { } kill) throw new InvalidOperationException("kill_switch_setting_required");
+                    return SetKillSwitch(kill);
+                case PipeCommandKind.SetAutoStart:
+                    if (request.AutoStartEnabled is not { } autoStart) throw new InvalidOperationException("auto_start_setting_required");
+                    return SetAutoStart(autoStart);
+                case PipeCommandKind.SetRouteMode:
+                    if (request.RouteKey is not { } route) throw new InvalidOperationException("route_mode_required");
+                    return SetRouteMode(route);
+                case PipeCommandKind.Refresh: return await RefreshAsync(cancellationToken).ConfigureAwait(false);
+                case PipeCommandKind.RedeemPromo:
+                    if (request.PromoCode is not { } promo) throw new InvalidOperationException("promo_code_required");
+                    return await RedeemPromoAsync(promo, cancellationToken).ConfigureAwait(false);
+                case PipeCommandKind.GetState: return Success();
+                case PipeCommandKind.GetDiagnostics: return Success() with { DiagnosticReport = diagnostics.Preview() };
+                case PipeCommandKind.SubmitDiagnosticReport:
+                    await FlushDiagnosticsAsync(manual: true, cancellationToken).ConfigureAwait(false);
+                    return Success();
                 default: throw new InvalidOperationException("unsupported_command");
             }
         }
@@ -117,7 +119,7 @@ public sealed partial class ClientCoordinator
         if (rebooted
             && !state.Snapshot.Subscription.AutoStartEnabled)
         {
-            continuity.Disconnect(protect: true);
+            continuity.Disconnect(allowDirect: true);
             tunnel.Disconnect(true);
             // The tunnel cleanup is retried about 2 s later, because the first Disconnect right
             // after boot may run before the network stack is ready.
@@ -150,7 +152,7 @@ public sealed partial class ClientCoordinator
         }
         if (!state.Snapshot.Subscription.IsActivated)
         {
-            continuity.Disconnect(protect: true);
+            continuity.Disconnect(allowDirect: true);
             tunnel.Disconnect(true);
             ScheduleDirectBootCleanupRetry();
             state = state with {
@@ -368,7 +370,7 @@ public sealed partial class ClientCoordinator
             tunnel.EngageProtection();
             var now = EffectiveTime();
             var live = continuity.Snapshot;
-            var recovering = live.Phase is ContinuityPhase.Recovering
+            var recovering = live.Phase is ContinuityPhase.Reconnecting
                 or ContinuityPhase.Cancelling;
             var expired = state.Snapshot.Subscription.ServiceValidUntil is not { } until
                 || until <= now;
@@ -794,9 +796,9 @@ public sealed partial class ClientCoordinator
         if (manualRoute != "auto"
             && state.CandidateProfileJson is { } candidateJson
             && SignedProfileContainsRoute(candidateJson, manualRoute)
-            && ![
+            && !new[] {
                 state.CurrentProfileJson,
-                state.PreviousProfileJson]
+                state.PreviousProfileJson }
                 .Where(profile => profile is not null)
                 .Any(profile => SignedProfileContainsRoute(
                     profile!,
@@ -1171,7 +1173,7 @@ public sealed partial class ClientCoordinator
                     EffectiveTime(),
                     30);
                 tunnel.Disconnect(allow: false);
-                var plan = continuity.RequestConnect(now, fullFlow: true);
+                var plan = continuity.RequestConnect(now, reconnecting: true);
                 recoveryGeneration = plan.Generation;
                 state = state with { LastFullFlowAt = null, RecoveryAttempt = 0, RetryNotBefore = plan.ExecuteAt,
                     Snapshot = state.Snapshot with { Safety = state.Snapshot.Safety with
@@ -1403,10 +1405,7 @@ public sealed partial class ClientCoordinator
                         result.InstallationValidUntil,
                     ClockAnchor = new OfflineClockAnchor(
                         BootIdentity.Read(),
-                        BootIdentity.ReadRebootMarker()
-                            ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "-" + Guid.NewGuid().ToString("N"),
                         Environment.TickCount64,
-                        DateTimeOffset.UtcNow,
                         DateTimeOffset.UtcNow)
                 };
                 SaveState();
@@ -1471,6 +1470,9 @@ public sealed partial class ClientCoordinator
             ProfileSigningKeyId = state.ProfileSigningKeyId ?? configuration.ProfileSigningKeyId,
             ProfileSigningPublicKey = state.ProfileSigningPublicKey ?? configuration.ProfileSigningPublicKey,
             InstallationKey = persistInstallation ? installation : state.InstallationKey,
+            AuthorityProfileJson = result.PayloadJson,
+            AuthorityProfileValidUntil = result.ProfileValidUntil,
+            HighestSequence = result.Sequence,
             CurrentProfileJson = candidate
                 ?? state.CurrentProfileJson,
             CurrentProfileSequence = candidate is null
@@ -1492,8 +1494,7 @@ public sealed partial class ClientCoordinator
                 : result.ProfileValidUntil,
             ClockAnchor = persistInstallation ? new OfflineClockAnchor(
                 BootIdentity.Read(),
-                BootIdentity.ReadRebootMarker() ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "-" + Guid.NewGuid().ToString("N"),
-                Environment.TickCount64, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow) : state.ClockAnchor,
+                Environment.TickCount64, DateTimeOffset.UtcNow) : state.ClockAnchor,
             Snapshot = state.Snapshot with
             {
                 Subscription = state.Snapshot.Subscription with
@@ -1518,6 +1519,10 @@ public sealed partial class ClientCoordinator
             }
         };
         SaveState();
+        // The accepted profile is refreshed when ProfileRefreshSchedule says, kept as a tick count.
+        var refreshDue = ProfileRefreshSchedule.NextDue(effectiveTime, result.ProfileValidUntil ?? profileEntitlementExpiresAt,
+            eligibleNow.Select(route => route.RouteValidUntil), installation);
+        Volatile.Write(ref profileRefreshNotBefore, Environment.TickCount64 + Math.Max(0, (long)(refreshDue - effectiveTime).TotalMilliseconds));
         if (persistInstallation)
         {
             tunnel.Disconnect(allow: true);
@@ -1654,7 +1659,7 @@ public sealed partial class ClientCoordinator
             var captured = continuity.Snapshot;
             var retryingCurrentRecovery =
                 captured.Generation == generation
-                && captured.Phase == ContinuityPhase.Recovering;
+                && captured.Phase == ContinuityPhase.Reconnecting;
             var availableProfiles = ConnectionProfiles(
                 effectiveTime,
                 retryingCurrentRecovery);
@@ -2064,7 +2069,7 @@ public sealed partial class ClientCoordinator
     {
         // Without the kill switch, a disconnect is the same as allowing direct traffic.
         if (!state.Snapshot.Subscription.KillSwitchEnabled) return AllowDirect();
-        continuity.Disconnect(protect: false);
+        continuity.Disconnect(allowDirect: false);
         tunnel.Disconnect(allow: false);
         state = state with { DesiredConnected = false, LastFullFlowAt = null, RecoveryAttempt = 0, RetryNotBefore = null, Snapshot = state.Snapshot with { Safety = ClientStateMachine.Transition(state.Snapshot.Safety, ConnectionEvent.DisconnectRequested) } };
         SaveState();
@@ -2072,7 +2077,7 @@ public sealed partial class ClientCoordinator
     }
     private PipeResponse AllowDirect()
     {
-        continuity.Disconnect(protect: true);
+        continuity.Disconnect(allowDirect: true);
         tunnel.Disconnect(allow: true);
         state = state with { DesiredConnected = false, LastFullFlowAt = null, RecoveryAttempt = 0, RetryNotBefore = null, Snapshot = state.Snapshot with { Safety = ClientStateMachine.Transition(state.Snapshot.Safety, ConnectionEvent.AllowDirectRequested) } };
         SaveState();
@@ -2090,7 +2095,7 @@ public sealed partial class ClientCoordinator
     }
     private void ReleaseFailedConnectionLocked(string diagnosticCode)
     {
-        continuity.Disconnect(protect: true);
+        continuity.Disconnect(allowDirect: true);
         tunnel.Disconnect(allow: true);
         state = state with
         {
@@ -2117,7 +2122,7 @@ public sealed partial class ClientCoordinator
         var subscription = state.Snapshot.Subscription with { KillSwitchEnabled = enabled };
         if (!state.Snapshot.Subscription.IsActivated)
         {
-            continuity.Disconnect(protect: true);
+            continuity.Disconnect(allowDirect: true);
             tunnel.Disconnect(allow: true);
             state = state with
             {
@@ -2141,7 +2146,7 @@ public sealed partial class ClientCoordinator
         else if (!enabled
             && state.Snapshot.Safety.State != ConnectionState.Connected)
         {
-            continuity.Disconnect(protect: true);
+            continuity.Disconnect(allowDirect: true);
             tunnel.Disconnect(allow: true);
             var stopped = state.Snapshot.Safety.State
                 is not ConnectionState.Error

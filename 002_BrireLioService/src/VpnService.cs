@@ -31,6 +31,7 @@ public sealed record PendingPairingState(
 /// </summary>
 public sealed class ControlApiException(string code) : InvalidOperationException(code)
 {
+    public ControlApiException(string code, string message) : this(code) { }
     public string Code { get; } = code;
 }
 
