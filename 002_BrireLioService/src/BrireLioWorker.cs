@@ -31,7 +31,7 @@ public sealed class BrireLioWorker(
                 await Step("access_boundary", coordinator.EnforceAccessBoundaryAsync, stoppingToken).ConfigureAwait(false);
                 await Step("due_connect", coordinator.RunDueConnectAsync, stoppingToken).ConfigureAwait(false);
                 await Step("candidate_promotion", coordinator.PromoteStableCandidateAsync, stoppingToken).ConfigureAwait(false);
-                await Step("boot_cleanup", coordinator.RetryDirectBootCleanupAsync, stoppingToken).ConfigureAwait(false);
+                await Step("boot_cleanup", coordinator.RetryDirectBootCleanupWhenDueAsync, stoppingToken).ConfigureAwait(false);
                 await Step("profile_refresh", coordinator.RefreshProfileWhenDueAsync, stoppingToken).ConfigureAwait(false);
                 if (tick % 12 == 0)
                 {

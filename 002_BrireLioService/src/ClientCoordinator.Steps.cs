@@ -162,7 +162,4 @@ public sealed partial class ClientCoordinator
         }
         finally { gate.Release(); }
     }
-
-    public Task RetryDirectBootCleanupAsync(CancellationToken cancellationToken) =>
-        RetryDirectBootCleanupWhenDueAsync(cancellationToken);
 }

@@ -571,7 +571,7 @@ public sealed partial class ClientCoordinator
         Volatile.Write(ref directBootCleanupNotBefore, Environment.TickCount64 + 2_000);
     }
 
-    private async Task RetryDirectBootCleanupWhenDueAsync(
+    public async Task RetryDirectBootCleanupWhenDueAsync(
         CancellationToken cancellationToken)
     {
         var due = Volatile.Read(ref directBootCleanupNotBefore);

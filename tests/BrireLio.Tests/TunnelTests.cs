@@ -206,7 +206,7 @@ public class TunnelProtectionTests
     }
 
     [Fact]
-    public void CleanupArgumentRemovesTheBlockWithoutStartingTheHost()
+    public async Task CleanupArgumentRemovesTheBlockWithoutStartingTheHost()
     {
         using (var wfp = new WfpController()) wfp.Engage(MissingEngine);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
@@ -219,7 +219,7 @@ public class TunnelProtectionTests
         {
             Assert.True(process.WaitForExit(20_000));
             Assert.Equal(0, process.ExitCode);
-            Assert.DoesNotContain("Application started", output.Result);
+            Assert.DoesNotContain("Application started", await output);
             Assert.False(BlockStands());
         }
         finally
