@@ -15,8 +15,7 @@ public static class ClientControlException
             InvalidOperationException operation => operation.Message,
             _ => fallback
         };
-        return code.Length is > 0 and <= 80
-            && code.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or ':' or '_') ? code : fallback;
+        return ClientCoordinator.SafeCode(code, fallback);
     }
 }
 

@@ -2312,7 +2312,7 @@ public sealed partial class ClientCoordinator
     /// Codes are limited to 1–80 characters of ASCII letters, digits, '-', ':' and '_'. Anything
     /// else is replaced by the fallback.
     /// </summary>
-    private static string SafeCode(string value, string fallback) => value.Length is > 0 and <= 80
+    internal static string SafeCode(string value, string fallback) => value.Length is > 0 and <= 80
         && value.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or ':' or '_') ? value : fallback;
     private void SaveState()
     {
