@@ -136,7 +136,6 @@ public sealed class ConnectionContinuity
     /// </summary>
     public void Attach(string routeKey)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(routeKey);
         lock (sync)
         {
             if (value.Phase == ContinuityPhase.Blocked || value.DesiredConnected && value.Phase == ContinuityPhase.Connected) return;

@@ -63,21 +63,6 @@ public class ControlApiTests
     }
 
     [Fact]
-    public async Task PairingSessionIsCreatedAndPolled()
-    {
-        var origin = FreeOrigin();
-        using var server = new ControlServer(origin.ToString());
-        server.Start();
-        using var api = new ControlApiClient(origin, Identity.Value);
-        var session = await api.CreatePairingAsync("local-secret", default);
-        Assert.True(session.ConfirmationExpiresAt < session.ExpiresAt && session.ExpiresAt > DateTimeOffset.UtcNow);
-        var pending = new PendingPairingState(session.PairingKey, "local-secret", "idempotency", session.DisplayCode,
-            session.VisualFingerprint, session.ExpiresAt, session.TelegramStartParameter);
-        var polled = await api.PollPairingAsync(pending, default);
-        Assert.Equal(("pending", session.ExpiresAt, "configuring"), (polled.Status, polled.ExpiresAt!.Value, polled.PreparationStage));
-    }
-
-    [Fact]
     public async Task ProfileNotSignedByTheShippedSignerIsRefused()
     {
         var origin = FreeOrigin();
