@@ -645,10 +645,11 @@ public sealed partial class ClientCoordinator
                 Volatile.Write(ref profileRefreshNotBefore, 0);
                 return;
             }
+            var highestObserved = state.HighestObservedTime;
             var updatedTime = EffectiveTime();
             // Effective time must never move backwards past the highest time already accepted. A
             // rollback throws and the refresh is abandoned.
-            if (state.HighestObservedTime is { } accepted && updatedTime < accepted)
+            if (highestObserved is { } accepted && updatedTime < accepted)
                 throw new InvalidOperationException("clock_rollback");
             state = state with
             {
@@ -1011,6 +1012,7 @@ public sealed partial class ClientCoordinator
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         string installation;
         string countryCode;
+        DateTimeOffset now;
         try
         {
             if (!state.DesiredConnected
@@ -1031,6 +1033,7 @@ public sealed partial class ClientCoordinator
             if (countryCode.Length != 2
                 || countryCode.Any(character => character is < 'A' or > 'Z'))
                 return;
+            now = EffectiveTime();
         }
         finally
         {
@@ -1050,7 +1053,6 @@ public sealed partial class ClientCoordinator
         catch (ArgumentException)
         {
         }
-        var now = EffectiveTime();
         var payload = ClientPresence.Payload(
             "windows",
             PresenceVersion,
@@ -1241,7 +1243,7 @@ public sealed partial class ClientCoordinator
         {
             response = await RefreshInstallationAsync(
                 result.InstallationKey,
-                persistInstallation: state.PendingInstallationKey is not null,
+                persistInstallation: true,
                 cancellationToken,
                 result.Profile).ConfigureAwait(false);
         }
@@ -1491,7 +1493,9 @@ public sealed partial class ClientCoordinator
                     : result.Sequence,
             CandidateProfileValidUntil = candidate is null
                 ? null
-                : result.ProfileValidUntil,
+                : candidate == state.CandidateProfileJson
+                    ? state.CandidateProfileValidUntil
+                    : result.ProfileValidUntil,
             ClockAnchor = persistInstallation ? new OfflineClockAnchor(
                 BootIdentity.Read(),
                 Environment.TickCount64, DateTimeOffset.UtcNow) : state.ClockAnchor,
@@ -1640,9 +1644,13 @@ public sealed partial class ClientCoordinator
     {
         var operation = BeginActiveOperation(generation, cancellationToken);
         var operationToken = operation.Token;
+        var gateHeld = false;
         try
         {
             operationToken.ThrowIfCancellationRequested();
+            // State is read and updated under the gate until probing starts.
+            await gate.WaitAsync(operationToken).ConfigureAwait(false);
+            gateHeld = true;
             if (state.Snapshot.Safety.RevokedLatched)
                 throw new InvalidOperationException("installation_revoked");
             if (!state.Snapshot.Subscription.IsActivated
@@ -1692,6 +1700,8 @@ public sealed partial class ClientCoordinator
                     ? ClientSelectionPolicy.Parse(trustedPolicyJson)
                     : ClientSelectionPolicy.Default;
             currentSelector.Policy = selectionPolicy;
+            gate.Release();
+            gateHeld = false;
 
             TunnelStartResult? connected = null;
             ConnectionProfileSlot? winningProfile = null;
@@ -1848,10 +1858,15 @@ public sealed partial class ClientCoordinator
                         var failedKeys = tierRoutes
                             .Select(attempt => attempt.Route.RouteKey)
                             .ToHashSet(StringComparer.Ordinal);
-                        foreach (var attempt in tierRoutes)
-                            currentSelector.RecordFailure(
-                                attempt.Route.RouteKey,
-                                EffectiveTime());
+                        await gate.WaitAsync(operationToken).ConfigureAwait(false);
+                        try
+                        {
+                            foreach (var attempt in tierRoutes)
+                                currentSelector.RecordFailure(
+                                    attempt.Route.RouteKey,
+                                    EffectiveTime());
+                        }
+                        finally { gate.Release(); }
                         scheduledRoutes.RemoveAll(attempt =>
                             failedKeys.Contains(attempt.Route.RouteKey));
                         continue;
@@ -1900,9 +1915,14 @@ public sealed partial class ClientCoordinator
                             : "reserve";
                         break;
                     }
-                    currentSelector.RecordFailure(
-                        winner.RouteKey,
-                        EffectiveTime());
+                    await gate.WaitAsync(operationToken).ConfigureAwait(false);
+                    try
+                    {
+                        currentSelector.RecordFailure(
+                            winner.RouteKey,
+                            EffectiveTime());
+                    }
+                    finally { gate.Release(); }
                 }
                 if (connected?.FullFlowAccepted == true)
                     break;
@@ -1971,7 +1991,7 @@ public sealed partial class ClientCoordinator
             }
             finally { gate.Release(); }
         }
-        finally { ClearActiveOperation(generation, operation); }
+        finally { if (gateHeld) gate.Release(); ClearActiveOperation(generation, operation); }
     }
 
     private CancellationTokenSource BeginActiveOperation(

@@ -20,6 +20,7 @@ public sealed class ClientDiagnostics {
   readonly SemaphoreSlim sender = new(1, 1);
   CancellationTokenSource consent = new();
   long generation;
+  bool chosen;
   int failures;
   long nextAttempt;
   string delivery = "not_sent";
@@ -32,7 +33,7 @@ public sealed class ClientDiagnostics {
         byte[] p = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.LocalMachine);
         try {
           Saved s = JsonSerializer.Deserialize<Saved>(p) ?? throw new JsonException();
-          journal.Restore(s.Journal); failures = Math.Clamp(s.Failures, 0, 8); nextAttempt = Math.Clamp(s.NextAttempt, 0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3_600_000); delivery = s.Delivery is "accepted" or "retry_pending" or "paused" ? s.Delivery : "not_sent";
+          if (s.Journal is not null) journal.Restore(s.Journal); chosen = s.Chosen; failures = Math.Clamp(s.Failures, 0, 8); nextAttempt = Math.Clamp(s.NextAttempt, 0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3_600_000); delivery = s.Delivery is "accepted" or "retry_pending" or "paused" ? s.Delivery : "not_sent";
         } finally { CryptographicOperations.ZeroMemory(p); }
       }
     } catch { journal.Disable(); delivery = "local_storage_failed"; }
@@ -42,10 +43,10 @@ public sealed class ClientDiagnostics {
   public DiagnosticStatus Status { get { lock (sync) { EnsureAutomatic(); Persist(); return journal.Status(delivery); } } }
 
   public void Enable(bool auto) {
-    lock (sync) { consent.Cancel(); consent.Dispose(); consent = new(); generation++; journal.Enable(true); failures = 0; nextAttempt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300_000; delivery = "waiting"; if (!Persist()) journal.Disable(); }
+    lock (sync) { consent.Cancel(); consent.Dispose(); consent = new(); generation++; chosen = true; journal.Enable(auto); failures = 0; nextAttempt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300_000; delivery = "waiting"; if (!Persist()) journal.Disable(); }
   }
 
-  public void Disable() { lock (sync) { generation++; consent.Cancel(); consent.Dispose(); consent = new(); journal.Enable(true); failures = 0; nextAttempt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300_000; delivery = "waiting"; Persist(); } }
+  public void Disable() { lock (sync) { generation++; consent.Cancel(); consent.Dispose(); consent = new(); chosen = true; journal.Disable(); failures = 0; nextAttempt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300_000; delivery = "not_sent"; Persist(); } }
   public void Record(string code, string kind = "ui") { lock (sync) { EnsureAutomatic(); journal.Record(kind, code, "unknown"); Persist(); } }
 
   public void Observe(ClientSnapshot snapshot, string role = "unknown") {
@@ -59,7 +60,7 @@ public sealed class ClientDiagnostics {
     }
   }
 
-  void EnsureAutomatic() { if (journal.Active && journal.Automatic) return; journal.Enable(true); failures = 0; nextAttempt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300_000; delivery = "waiting"; }
+  void EnsureAutomatic() { if (chosen || journal.Active && journal.Automatic) return; journal.Enable(true); failures = 0; nextAttempt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300_000; delivery = "waiting"; }
   public JsonElement? Preview() { lock (sync) { DiagnosticReport? report = journal.Snapshot(Version, OsVersion, true); Persist(); return report is null ? null : JsonSerializer.SerializeToElement(report, DiagnosticJournal.JsonOptions); } }
 
   public async Task SendAsync(Func<JsonElement, CancellationToken, Task> send, bool manual, CancellationToken cancellationToken) {
@@ -76,8 +77,8 @@ public sealed class ClientDiagnostics {
 
   bool Persist() {
     try {
-      string? serialized = journal.Save(); if (serialized is null) { File.Delete(path); File.Delete(path + ".new"); persisted = null; return true; }
-      string payload = JsonSerializer.Serialize(new Saved(serialized, failures, nextAttempt, delivery)); if (payload == persisted) return true;
+      string? serialized = journal.Save(); if (serialized is null && !chosen) { File.Delete(path); File.Delete(path + ".new"); persisted = null; return true; }
+      string payload = JsonSerializer.Serialize(new Saved(serialized, failures, nextAttempt, delivery, chosen)); if (payload == persisted) return true;
       Directory.CreateDirectory(Path.GetDirectoryName(path)!); byte[] raw = Encoding.UTF8.GetBytes(payload);
       try {
         byte[] protected_ = ProtectedData.Protect(raw, Entropy, DataProtectionScope.LocalMachine);
@@ -87,5 +88,5 @@ public sealed class ClientDiagnostics {
       return true;
     } catch { delivery = journal.Active ? "local_storage_failed" : "cleanup_pending"; return false; }
   }
-  sealed record Saved(string Journal, int Failures, long NextAttempt, string Delivery);
+  sealed record Saved(string? Journal, int Failures, long NextAttempt, string Delivery, bool Chosen = false);
 }

@@ -133,6 +133,19 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
     }
 
     [Fact]
+    public void DiagnosticsKeepTheUsersChoiceAcrossARestart()
+    {
+        var diagnostics = new ClientDiagnostics();
+        diagnostics.Enable(false);
+        Assert.Equal((true, false), (diagnostics.Status.Active, diagnostics.Status.Automatic));
+        diagnostics.Disable();
+        diagnostics.Record("after_opt_out");
+        Assert.Equal((false, 0), (diagnostics.Status.Active, diagnostics.Status.PendingEvents));
+        Assert.False(new ClientDiagnostics().Status.Active);
+        diagnostics.Enable(true);
+    }
+
+    [Fact]
     public async Task SubmittedReportWaitsForActivation()
     {
         var response = await Send(PipeCommandKind.SubmitDiagnosticReport);
