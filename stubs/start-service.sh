@@ -9,10 +9,10 @@ cd "$(dirname "$0")/.."
 export BRIRELIO_DATA_ROOT="${BRIRELIO_DATA_ROOT:-$PWD/.data}"
 mkdir -p "$BRIRELIO_DATA_ROOT"
 dotnet build -v q -nologo stubs/ControlServer/ControlServer.csproj >/dev/null
-dotnet build -v q -nologo 002_BrireLioService/BrireLioService.csproj >/dev/null
+dotnet build -v q -nologo BrireLio.Service/BrireLioService.csproj >/dev/null
 if [ "${1:-}" != "--cleanup-wfp" ]; then
   dotnet stubs/ControlServer/bin/Debug/net10.0/ControlServer.dll &
   control=$!
   trap 'kill $control 2>/dev/null || true' EXIT
 fi
-dotnet 002_BrireLioService/bin/Debug/net10.0/BrireLioService.dll "$@"
+dotnet BrireLio.Service/bin/Debug/net10.0/BrireLioService.dll "$@"
