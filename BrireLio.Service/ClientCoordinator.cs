@@ -325,8 +325,8 @@ public sealed partial class ClientCoordinator
                     CandidateProfileValidUntil = null,
                     CandidateStableSince = null
                 };
-                var revokedProtection = state.Snapshot.Subscription.KillSwitchEnabled;
-                tunnel.Disconnect(allow: !revokedProtection);
+                var keepBlocked = state.Snapshot.Subscription.KillSwitchEnabled;
+                tunnel.Disconnect(allow: !keepBlocked);
                 SaveState();
                 return;
             }
@@ -369,8 +369,7 @@ public sealed partial class ClientCoordinator
             if (!state.DesiredConnected) return;
             tunnel.EngageProtection();
             var now = EffectiveTime();
-            var live = continuity.Snapshot;
-            var recovering = live.Phase is ContinuityPhase.Reconnecting
+            var recovering = continuity.Snapshot.Phase is ContinuityPhase.Reconnecting
                 or ContinuityPhase.Cancelling;
             var expired = state.Snapshot.Subscription.ServiceValidUntil is not { } until
                 || until <= now;
@@ -514,7 +513,7 @@ public sealed partial class ClientCoordinator
             var orderedProfiles = availableProfiles.ToArray();
             // The probe port is a fixed value used only so the digest is computed the same way
             // here, in ReportPreferredRouteCoreAsync, and in the tunnel.
-            var selectedTransport = XrayConfigurationBuilder.BuildProbe(
+            var expectedProbe = XrayConfigurationBuilder.BuildProbe(
                 orderedProfiles[0].PayloadJson,
                 route,
                 12345);
@@ -523,7 +522,7 @@ public sealed partial class ClientCoordinator
             // matches signed data, so protection blocks and the connection needs revalidation.
             if (System.Buffers.Text.Base64Url.EncodeToString(
                 SHA256.HashData(
-                    Encoding.UTF8.GetBytes(selectedTransport)))
+                    Encoding.UTF8.GetBytes(expectedProbe)))
                 != tunnel.SafetyShape.RuntimeTransportDigest)
             {
                 CancelActiveOperation();
@@ -600,7 +599,7 @@ public sealed partial class ClientCoordinator
         if (Environment.TickCount64 < due) return;
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         string? installation;
-        string currentProfile;
+        string authorityProfile;
         long currentSequence;
         try
         {
@@ -609,13 +608,13 @@ public sealed partial class ClientCoordinator
             if (!state.DesiredConnected
                 || state.Snapshot.Safety.State != ConnectionState.Connected
                 || state.InstallationKey is not { } connectedInstallation
-                || state.AuthorityProfileJson is not { } currentAuthorityProfile)
+                || state.AuthorityProfileJson is not { } connectedAuthorityProfile)
             {
                 Volatile.Write(ref profileRefreshNotBefore, 0);
                 return;
             }
             installation = connectedInstallation;
-            currentProfile = currentAuthorityProfile;
+            authorityProfile = connectedAuthorityProfile;
             currentSequence = state.HighestSequence;
         }
         finally
@@ -635,12 +634,12 @@ public sealed partial class ClientCoordinator
             if (!state.DesiredConnected
                 || state.Snapshot.Safety.State != ConnectionState.Connected
                 || state.InstallationKey != installation
-                || state.AuthorityProfileJson != currentProfile
+                || state.AuthorityProfileJson != authorityProfile
                 || state.HighestSequence != currentSequence)
             {
                 return;
             }
-            if (result.PayloadJson == currentProfile)
+            if (result.PayloadJson == authorityProfile)
             {
                 Volatile.Write(ref profileRefreshNotBefore, 0);
                 return;
@@ -696,7 +695,7 @@ public sealed partial class ClientCoordinator
                 return;
             }
 
-            if (result.PayloadJson != currentProfile)
+            if (result.PayloadJson != authorityProfile)
             {
                 try
                 {
@@ -747,7 +746,7 @@ public sealed partial class ClientCoordinator
                 }
                 catch (Exception exception) when (
                     exception is InvalidOperationException
-                    || exception is System.Text.Json.JsonException)
+                    || exception is JsonException)
                 {
                     logger.LogWarning(
                         "BRIRELIO rejected refreshed profile. Code={Code}",
@@ -1107,7 +1106,7 @@ public sealed partial class ClientCoordinator
                 .FirstOrDefault(route => route.Role == "primary" && route.PolicyRank == 0);
             if (preferredCandidate is null) return;
             preferred = preferredCandidate.RouteKey;
-            var preferredTransportDigest = System.Convert.ToHexString(
+            var preferredTransportDigest = Convert.ToHexString(
                 SHA256.HashData(Encoding.UTF8.GetBytes(
                     XrayConfigurationBuilder.BuildProbe(
                         profileJson,
@@ -1230,7 +1229,7 @@ public sealed partial class ClientCoordinator
         }
         var effectiveTime = Max(DateTimeOffset.UtcNow,
             state.ClockAnchor?.EffectiveTime ?? DateTimeOffset.MinValue);
-        if (result.ServiceValidUntil is { } currentUntil && currentUntil <= effectiveTime)
+        if (result.ServiceValidUntil is { } serviceUntil && serviceUntil <= effectiveTime)
         {
             SetPendingActivationExchange(new PendingActivationExchange(
                 result,
@@ -1308,7 +1307,6 @@ public sealed partial class ClientCoordinator
         {
             state = state with { PendingPairing = null };
             SaveState();
-            SaveState();
             return Failure("pairing_expired");
         }
         var configuration = ClientConfiguration.Load(ServicePaths.Configuration);
@@ -1361,7 +1359,6 @@ public sealed partial class ClientCoordinator
         {
             state = state with { PendingPairing = null };
             SaveState();
-            SaveState();
         }
         return resumed;
     }
@@ -1396,7 +1393,7 @@ public sealed partial class ClientCoordinator
         var result = prefetched ?? await api.GetProfileAsync(installation, cancellationToken).ConfigureAwait(false);
         var effectiveTime = Max(DateTimeOffset.UtcNow, state.ClockAnchor?.EffectiveTime
             ?? DateTimeOffset.MinValue);
-        if (result.ServiceValidUntil is { } currentUntil && currentUntil <= effectiveTime)
+        if (result.ServiceValidUntil is { } serviceUntil && serviceUntil <= effectiveTime)
         {
             if (persistInstallation)
             {
@@ -1438,7 +1435,7 @@ public sealed partial class ClientCoordinator
         var routeChoices = BuildRouteChoices(eligibleNow);
         // With no current profile the fetched one becomes current. With no candidate it becomes
         // the candidate. With both present, CandidatePromotion decides which one stays current.
-        var candidate = state.CurrentProfileJson is null
+        var nextCurrentProfile = state.CurrentProfileJson is null
             ? null
             : state.CandidateProfileJson is null
                 ? state.CurrentProfileJson
@@ -1449,18 +1446,18 @@ public sealed partial class ClientCoordinator
                         StringComparison.Ordinal),
                     state.CurrentProfileJson,
                     state.CandidateProfileJson);
-        var candidateSequence = state.CurrentProfileJson is null
+        var nextCurrentSequence = state.CurrentProfileJson is null
             ? result.Sequence
             : state.CandidateProfileJson is null
                 ? state.CurrentProfileSequence
-                : candidate == state.CandidateProfileJson
+                : nextCurrentProfile == state.CandidateProfileJson
                     ? state.CandidateProfileSequence
                     : state.CurrentProfileSequence;
-        var candidateValidUntil = state.CurrentProfileJson is null
+        var nextCurrentValidUntil = state.CurrentProfileJson is null
             ? result.ProfileValidUntil
             : state.CandidateProfileJson is null
                 ? state.CurrentProfileValidUntil
-                : candidate == state.CandidateProfileJson
+                : nextCurrentProfile == state.CandidateProfileJson
                     ? state.CandidateProfileValidUntil
                     : state.CurrentProfileValidUntil;
         state = state with
@@ -1475,25 +1472,25 @@ public sealed partial class ClientCoordinator
             AuthorityProfileJson = result.PayloadJson,
             AuthorityProfileValidUntil = result.ProfileValidUntil,
             HighestSequence = result.Sequence,
-            CurrentProfileJson = candidate
+            CurrentProfileJson = nextCurrentProfile
                 ?? state.CurrentProfileJson,
-            CurrentProfileSequence = candidate is null
+            CurrentProfileSequence = nextCurrentProfile is null
                 ? result.Sequence
                 : state.CurrentProfileSequence,
-            CurrentProfileValidUntil = candidate is null
+            CurrentProfileValidUntil = nextCurrentProfile is null
                 ? result.ProfileValidUntil
                 : state.CurrentProfileValidUntil,
-            CandidateProfileJson = candidate == state.CandidateProfileJson
+            CandidateProfileJson = nextCurrentProfile == state.CandidateProfileJson
                 ? state.CandidateProfileJson
-                : candidate is null ? null : result.PayloadJson,
-            CandidateProfileSequence = candidate is null
+                : nextCurrentProfile is null ? null : result.PayloadJson,
+            CandidateProfileSequence = nextCurrentProfile is null
                 ? 0
-                : candidate == state.CandidateProfileJson
+                : nextCurrentProfile == state.CandidateProfileJson
                     ? state.CandidateProfileSequence
                     : result.Sequence,
-            CandidateProfileValidUntil = candidate is null
+            CandidateProfileValidUntil = nextCurrentProfile is null
                 ? null
-                : candidate == state.CandidateProfileJson
+                : nextCurrentProfile == state.CandidateProfileJson
                     ? state.CandidateProfileValidUntil
                     : result.ProfileValidUntil,
             ClockAnchor = persistInstallation ? new OfflineClockAnchor(
@@ -1511,8 +1508,8 @@ public sealed partial class ClientCoordinator
                         result.SignedPolicyExpiresAt,
                     EntitlementSequence = result.Sequence,
                     EntitlementValidUntil = result.ServiceValidUntil,
-                    ProfileSequence = candidateSequence,
-                    ProfileValidUntil = candidateValidUntil,
+                    ProfileSequence = nextCurrentSequence,
+                    ProfileValidUntil = nextCurrentValidUntil,
                     IsActivated = true,
                     AvailableRoutes = routes,
                     AvailableRouteChoices = routeChoices,
@@ -1578,8 +1575,8 @@ public sealed partial class ClientCoordinator
             {
                 HighestObservedTime = effectiveTime
             };
-            if (state.Snapshot.Subscription.ServiceValidUntil is not { } currentUntil
-                || currentUntil <= effectiveTime)
+            if (state.Snapshot.Subscription.ServiceValidUntil is not { } serviceUntil
+                || serviceUntil <= effectiveTime)
                 return BlockAccess(ConnectionEvent.EntitlementExpired, "entitlement_expired");
             var availableProfiles = ConnectionProfiles(effectiveTime, false);
             var manualRoute = state.Snapshot.Subscription.RouteMode;
@@ -1661,8 +1658,8 @@ public sealed partial class ClientCoordinator
             {
                 HighestObservedTime = effectiveTime
             };
-            if (state.Snapshot.Subscription.ServiceValidUntil is not { } currentUntil
-                || currentUntil <= effectiveTime)
+            if (state.Snapshot.Subscription.ServiceValidUntil is not { } serviceUntil
+                || serviceUntil <= effectiveTime)
                 return BlockAccess(ConnectionEvent.EntitlementExpired, "entitlement_expired");
             var captured = continuity.Snapshot;
             var retryingCurrentRecovery =
@@ -1703,7 +1700,7 @@ public sealed partial class ClientCoordinator
             gate.Release();
             gateHeld = false;
 
-            TunnelStartResult? connected = null;
+            TunnelStartResult? startResult = null;
             ConnectionProfileSlot? winningProfile = null;
             string? winningRoutePriority = null;
             var candidateFailed = false;
@@ -1780,7 +1777,7 @@ public sealed partial class ClientCoordinator
                         candidateFailed = true;
                         continue;
                     }
-                    connected = new TunnelStartResult(
+                    startResult = new TunnelStartResult(
                         false,
                         string.Empty,
                         SafeCode(exception.Message, "route_unavailable"));
@@ -1789,13 +1786,13 @@ public sealed partial class ClientCoordinator
                 // The overall deadline is measured from the first attempt and shared across all
                 // profiles. An initial connect gets an extra startup allowance and a recovery
                 // retry does not, so later profiles only get whatever time is left.
-                var profileDeadline = TimeSpan.FromMilliseconds(
+                var overallDeadline = TimeSpan.FromMilliseconds(
                     selectionPolicy.OverallTimeoutMs)
                     + (retryingCurrentRecovery
                         ? TimeSpan.Zero
                         : FailoverTimingPolicy
                             .InitialConnectionStartupAllowance);
-                var remainingDeadline = profileDeadline
+                var remainingDeadline = overallDeadline
                     - Stopwatch.GetElapsedTime(firstAttemptedAt);
                 if (remainingDeadline <= TimeSpan.Zero)
                 {
@@ -1888,7 +1885,7 @@ public sealed partial class ClientCoordinator
                                 selectionPolicy.AttemptTimeoutMs)
                             : FailoverTimingPolicy
                                 .InitialFlowProbeBudget;
-                        connected = await tunnel.ConnectAsync(
+                        startResult = await tunnel.ConnectAsync(
                             profile.PayloadJson,
                             winner.RouteKey,
                             startupBudget,
@@ -1903,9 +1900,9 @@ public sealed partial class ClientCoordinator
                     }
                     logger.LogInformation(
                         "BRIRELIO route connect result Accepted={Accepted} Diagnostic={Diagnostic}",
-                        connected.FullFlowAccepted,
-                        connected.DiagnosticCode);
-                    if (connected.FullFlowAccepted)
+                        startResult.FullFlowAccepted,
+                        startResult.DiagnosticCode);
+                    if (startResult.FullFlowAccepted)
                     {
                         winningProfile = profile;
                         winningRoutePriority =
@@ -1924,13 +1921,13 @@ public sealed partial class ClientCoordinator
                     }
                     finally { gate.Release(); }
                 }
-                if (connected?.FullFlowAccepted == true)
+                if (startResult?.FullFlowAccepted == true)
                     break;
                 if (connectDeadlineExpired) break;
                 if (profile.IsCandidate)
                     candidateFailed = true;
             }
-            connected ??= new TunnelStartResult(
+            startResult ??= new TunnelStartResult(
                 false,
                 string.Empty,
                 "route_unavailable");
@@ -1943,7 +1940,7 @@ public sealed partial class ClientCoordinator
                 if (!continuity.IsCurrent(generation)
                     || !state.DesiredConnected)
                     return Failure("operation_superseded");
-                if (connected.FullFlowAccepted
+                if (startResult.FullFlowAccepted
                     && continuity.FullFlowAccepted(
                         generation,
                         DateTimeOffset.UtcNow))
@@ -1977,7 +1974,7 @@ public sealed partial class ClientCoordinator
                             Safety = ClientStateMachine.Transition(
                                 safetyAfterReady,
                                 ConnectionEvent.TunnelReady,
-                                connected.RouteKey),
+                                startResult.RouteKey),
                             DiagnosticCode = null
                         }
                     };
@@ -1986,8 +1983,8 @@ public sealed partial class ClientCoordinator
                 }
                 if (candidateFailed)
                     RejectCandidate(effectiveTime);
-                RegisterAttemptFailureLocked(generation, connected.DiagnosticCode);
-                return Failure(connected.DiagnosticCode);
+                RegisterAttemptFailureLocked(generation, startResult.DiagnosticCode);
+                return Failure(startResult.DiagnosticCode);
             }
             finally { gate.Release(); }
         }
@@ -2168,7 +2165,7 @@ public sealed partial class ClientCoordinator
         {
             continuity.Disconnect(allowDirect: true);
             tunnel.Disconnect(allow: true);
-            var stopped = state.Snapshot.Safety.State
+            var notFailed = state.Snapshot.Safety.State
                 is not ConnectionState.Error
                 and not ConnectionState.Failed;
             state = state with
@@ -2180,7 +2177,7 @@ public sealed partial class ClientCoordinator
                 Snapshot = state.Snapshot with
                 {
                     Subscription = subscription,
-                    Safety = stopped
+                    Safety = notFailed
                         ? ClientStateMachine.Transition(
                             state.Snapshot.Safety,
                             ConnectionEvent.AllowDirectRequested)
@@ -2197,7 +2194,7 @@ public sealed partial class ClientCoordinator
             && state.Snapshot.Safety.State != ConnectionState.Connected)
         {
             tunnel.EngageProtection();
-            var stopped = state.Snapshot.Safety.State
+            var notFailed = state.Snapshot.Safety.State
                 is not ConnectionState.Error
                 and not ConnectionState.Failed;
             state = state with
@@ -2205,7 +2202,7 @@ public sealed partial class ClientCoordinator
                 Snapshot = state.Snapshot with
                 {
                     Subscription = subscription,
-                    Safety = stopped
+                    Safety = notFailed
                         ? ClientStateMachine.Transition(
                             state.Snapshot.Safety,
                             ConnectionEvent.DisconnectRequested)
@@ -2308,7 +2305,7 @@ public sealed partial class ClientCoordinator
             && pending.CanReuse(DateTimeOffset.UtcNow)
                 ? PairingView(pending.PreparationStatus)
                 : null);
-    private PipeResponse Failure(string code) => new(1, false, state.Snapshot, SafeCode(code, "operation_failed"), null, diagnostics.Status);
+    private PipeResponse Failure(string code) => new(PipeProtocol.Version, false, state.Snapshot, SafeCode(code, "operation_failed"), null, diagnostics.Status);
     public void RecordWatchdogFailure() => diagnostics.Record("watchdog_failed", "error");
 
     public Task FlushDiagnosticsAsync(bool manual, CancellationToken cancellationToken) =>
@@ -2347,10 +2344,10 @@ public sealed partial class ClientCoordinator
         try
         {
             // Diagnostics failures are swallowed, so observation can never break a save.
-            var preferredState = state.Snapshot.Safety.ConnectedRoute is null
+            var preferredRole = state.Snapshot.Safety.ConnectedRoute is null
                 ? "none"
                 : state.PreferredRecovery?.ActiveRole ?? "unknown";
-            diagnostics.Observe(state.Snapshot, preferredState);
+            diagnostics.Observe(state.Snapshot, preferredRole);
         }
         catch
         {
@@ -2431,13 +2428,13 @@ public sealed partial class ClientCoordinator
         if (recoveryMode
             && state.CandidateProfileJson is not null
             && state.CandidateProfileValidUntil
-            is { } evidenceValidUntil
-            && evidenceValidUntil > effectiveTime)
+            is { } recoveryCandidateValidUntil
+            && recoveryCandidateValidUntil > effectiveTime)
         {
             profiles.Add(new ConnectionProfileSlot(
                 state.CandidateProfileJson,
                 state.CandidateProfileSequence,
-                evidenceValidUntil,
+                recoveryCandidateValidUntil,
                 true));
         }
         return profiles;
@@ -2446,6 +2443,6 @@ public sealed partial class ClientCoordinator
     private sealed record ConnectionProfileSlot(
         string PayloadJson,
         long Sequence,
-        DateTimeOffset ServiceValidUntil,
+        DateTimeOffset ValidUntil,
         bool IsCandidate);
 }
