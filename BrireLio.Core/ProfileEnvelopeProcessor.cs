@@ -45,7 +45,7 @@ public static class ProfileEnvelopeProcessor
 
         var keyId = claims.GetProperty("key_id").GetString() ?? string.Empty;
         // Ed25519 public keys are 32 bytes; any other length is treated as an unknown signer.
-        if (!trustedSigners.TryGetValue(keyId, out var publicKey) || publicKey.Length != 32)
+        if (!trustedSigners.TryGetValue(keyId, out var publicKey) || publicKey.Length != Ed25519PublicKeyParameters.KeySize)
             throw new InvalidOperationException("profile_signer_unknown");
         // The signature covers claims and encryption together in canonical form, so reordering or
         // reformatting either part does not change what is verified.
@@ -95,15 +95,15 @@ public static class ProfileRefreshSchedule
         // spreading refreshes between 90 and 120 seconds after issuance.
         var stagger = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(installationKey))[0] % 31;
         var normalRefresh = issuedAt.AddSeconds(90 + stagger);
-        var routeRisk = routeDeadlines.Where(value => value != null).Select(value => value!.Value).Append(validUntil).Min();
-        var earliestRoutingReserve = issuedAt.AddSeconds(5);
+        var earliestDeadline = routeDeadlines.Where(value => value != null).Select(value => value!.Value).Append(validUntil).Min();
+        var earliestRefresh = issuedAt.AddSeconds(5);
         // When the earliest deadline is within 35 seconds of issuance, refresh five seconds after
         // issuance.
-        if (routeRisk <= earliestRoutingReserve.AddSeconds(30)) return earliestRoutingReserve;
-        var earliestSafeRouteRefresh = routeRisk.AddSeconds(-30);
+        if (earliestDeadline <= earliestRefresh.AddSeconds(30)) return earliestRefresh;
+        var latestSafeRefresh = earliestDeadline.AddSeconds(-30);
         // A deadline 60 seconds after issuance pulls refresh to 30 seconds, ahead of the staggered
         // 90 or more.
-        if (earliestSafeRouteRefresh < normalRefresh) normalRefresh = earliestSafeRouteRefresh;
-        return normalRefresh < earliestRoutingReserve ? earliestRoutingReserve : normalRefresh;
+        if (latestSafeRefresh < normalRefresh) normalRefresh = latestSafeRefresh;
+        return normalRefresh < earliestRefresh ? earliestRefresh : normalRefresh;
     }
 }

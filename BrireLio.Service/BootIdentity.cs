@@ -10,18 +10,18 @@ internal static class BootIdentity {
     public static string Read() {
         // The 32-byte buffer is larger than the 16 bytes read back as a Guid. The finally block
         // frees it even when the query fails.
-        nint value=Marshal.AllocHGlobal(32);
+        nint buffer=Marshal.AllocHGlobal(32);
         try {
             // A nonzero status means failure. Throwing leaves each caller to decide how to treat
             // an unreadable boot ID.
-            if(NtQuerySystemInformation(90, value, 32, out int _)!=0)
+            if(NtQuerySystemInformation(90, buffer, 32, out int _)!=0)
                 throw new InvalidOperationException("trusted_time_unavailable");
-            Guid boot=Marshal.PtrToStructure<Guid>(value);
+            Guid boot=Marshal.PtrToStructure<Guid>(buffer);
             // Format "N" gives 32 lowercase hex digits with no hyphens, which keeps stored values
             // ordinally comparable.
             return boot.ToString("N");
         } finally {
-            Marshal.FreeHGlobal(value);
+            Marshal.FreeHGlobal(buffer);
         }
     }
 

@@ -12,14 +12,14 @@ namespace BrireLio.Service;
 public sealed class BrireLioWorker(
     ClientCoordinator coordinator,
     ServicePipeServer pipeServer,
-    ServiceFailureReporter failures,
+    ServiceFailureReporter failureReporter,
     ILogger<BrireLioWorker> logger) : BackgroundService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         try { coordinator.EnsureBootProtection(); }
-        catch (Exception exception) { failures.Report("boot_protection", exception, coordinator); }
-        var pipe = pipeServer.RunAsync(stoppingToken);
+        catch (Exception exception) { failureReporter.Report("boot_protection", exception, coordinator); }
+        var pipeTask = pipeServer.RunAsync(stoppingToken);
         NetworkAddressChangedEventHandler changed = (_, _) => coordinator.InvalidateRouteObservations();
         NetworkChange.NetworkAddressChanged += changed;
         logger.LogInformation("BRIRELIO service started.");
@@ -49,14 +49,14 @@ public sealed class BrireLioWorker(
         {
             NetworkChange.NetworkAddressChanged -= changed;
         }
-        await pipe.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+        await pipeTask.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
     }
 
     private async Task Step(string name, Func<CancellationToken, Task> step, CancellationToken stoppingToken)
     {
         try { await step(stoppingToken).ConfigureAwait(false); }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { throw; }
-        catch (Exception exception) { failures.Report(name, exception, coordinator); }
+        catch (Exception exception) { failureReporter.Report(name, exception, coordinator); }
     }
 
     public override async Task StopAsync(CancellationToken cancellationToken)

@@ -30,11 +30,11 @@ public sealed class ClientDiagnostics {
     try {
       if (File.Exists(path)) {
         if (new FileInfo(path).Length > 200_000) throw new IOException();
-        byte[] p = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.LocalMachine);
+        byte[] raw = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.LocalMachine);
         try {
-          Saved s = JsonSerializer.Deserialize<Saved>(p) ?? throw new JsonException();
-          if (s.Journal is not null) journal.Restore(s.Journal); chosen = s.Chosen; failures = Math.Clamp(s.Failures, 0, 8); nextAttempt = Math.Clamp(s.NextAttempt, 0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3_600_000); delivery = s.Delivery is "accepted" or "retry_pending" or "paused" ? s.Delivery : "not_sent";
-        } finally { CryptographicOperations.ZeroMemory(p); }
+          Saved saved = JsonSerializer.Deserialize<Saved>(raw) ?? throw new JsonException();
+          if (saved.Journal is not null) journal.Restore(saved.Journal); chosen = saved.Chosen; failures = Math.Clamp(saved.Failures, 0, 8); nextAttempt = Math.Clamp(saved.NextAttempt, 0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 3_600_000); delivery = saved.Delivery is "accepted" or "retry_pending" or "paused" ? saved.Delivery : "not_sent";
+        } finally { CryptographicOperations.ZeroMemory(raw); }
       }
     } catch { journal.Disable(); delivery = "local_storage_failed"; }
     EnsureAutomatic(); Persist();
@@ -53,8 +53,8 @@ public sealed class ClientDiagnostics {
     lock (sync) {
       EnsureAutomatic(); string transport = "unknown";
       try {
-        System.Net.NetworkInformation.NetworkInterface[] interfaces = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(a => a.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && a.Name != "BRIRELIO" && a.GetIPProperties().GatewayAddresses.Count > 0).ToArray();
-        transport = interfaces.Any(a => a.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211) ? "wifi" : interfaces.Any(a => a.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet) ? "ethernet" : interfaces.Length == 0 ? "offline" : "unknown";
+        System.Net.NetworkInformation.NetworkInterface[] interfaces = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(adapter => adapter.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && adapter.Name != "BRIRELIO" && adapter.GetIPProperties().GatewayAddresses.Count > 0).ToArray();
+        transport = interfaces.Any(adapter => adapter.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211) ? "wifi" : interfaces.Any(adapter => adapter.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet) ? "ethernet" : interfaces.Length == 0 ? "offline" : "unknown";
       } catch {}
       journal.Observe(snapshot, role, transport); Persist();
     }
@@ -81,8 +81,8 @@ public sealed class ClientDiagnostics {
       string payload = JsonSerializer.Serialize(new Saved(serialized, failures, nextAttempt, delivery, chosen)); if (payload == persisted) return true;
       Directory.CreateDirectory(Path.GetDirectoryName(path)!); byte[] raw = Encoding.UTF8.GetBytes(payload);
       try {
-        byte[] protected_ = ProtectedData.Protect(raw, Entropy, DataProtectionScope.LocalMachine);
-        using (FileStream t = new(path + ".new", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { t.Write(protected_); t.Flush(true); }
+        byte[] protectedBytes = ProtectedData.Protect(raw, Entropy, DataProtectionScope.LocalMachine);
+        using (FileStream temporary = new(path + ".new", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { temporary.Write(protectedBytes); temporary.Flush(true); }
         File.Move(path + ".new", path, true); persisted = payload;
       } finally { CryptographicOperations.ZeroMemory(raw); }
       return true;

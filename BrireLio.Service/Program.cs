@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using BrireLio.Core;
 using BrireLio.Service;
 
 internal static class Program {
@@ -14,7 +15,7 @@ internal static class Program {
 
 #pragma warning disable CA1416
         HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
-        builder.Services.AddWindowsService(options => options.ServiceName = "BrireLioService");
+        builder.Services.AddWindowsService(options => options.ServiceName = PipeProtocol.ServiceName);
         builder.Services.AddSingleton<ServiceFailureReporter>();
         builder.Services.AddSingleton<DeviceIdentity>();
         builder.Services.AddSingleton<ProtectedStateStore>();

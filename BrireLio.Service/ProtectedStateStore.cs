@@ -28,8 +28,8 @@ public sealed class ProtectedStateStore
         lock (sync) {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!); byte[] raw = JsonSerializer.SerializeToUtf8Bytes(state);
             try {
-                byte[] protected_ = ProtectedData.Protect(raw, Entropy, DataProtectionScope.LocalMachine);
-                using (FileStream t = new(path + ".new", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { t.Write(protected_); t.Flush(true); }
+                byte[] protectedBytes = ProtectedData.Protect(raw, Entropy, DataProtectionScope.LocalMachine);
+                using (FileStream temporary = new(path + ".new", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) { temporary.Write(protectedBytes); temporary.Flush(true); }
                 File.Move(path + ".new", path, true);
             } finally { CryptographicOperations.ZeroMemory(raw); }
         }

@@ -121,7 +121,7 @@ public static class XrayConfigurationBuilder
             };
         }
 
-        var transportPolicy = TrafficRoutingPolicy.FromProfile(profileJson);
+        var trafficPolicy = TrafficRoutingPolicy.FromProfile(profileJson);
         var config = new JsonObject
         {
             ["log"] = new JsonObject { ["loglevel"] = "warning" },
@@ -129,7 +129,7 @@ public static class XrayConfigurationBuilder
             {
                 ["hosts"] = new JsonObject
                 {
-                    [new Uri(transportPolicy.DomesticDns.Url).Host] = new JsonArray(transportPolicy.DomesticDns.Bootstrap)
+                    [new Uri(trafficPolicy.DomesticDns.Url).Host] = new JsonArray(trafficPolicy.DomesticDns.Bootstrap)
                 },
                 ["servers"] = new JsonArray
                 {
@@ -138,13 +138,13 @@ public static class XrayConfigurationBuilder
                         // Domains on the direct list are resolved only by the domestic resolver,
                         // with no fallback. Everything else goes to the remote resolver and then
                         // to the fixed public DoH server.
-                        ["address"] = transportPolicy.DomesticDns.Url,
-                        ["domains"] = Values(transportPolicy.Direct.Domain),
+                        ["address"] = trafficPolicy.DomesticDns.Url,
+                        ["domains"] = Values(trafficPolicy.Direct.Domain),
                         ["skipFallback"] = true
                     },
                     new JsonObject
                     {
-                        ["address"] = transportPolicy.RemoteDns.Url,
+                        ["address"] = trafficPolicy.RemoteDns.Url,
                         ["skipFallback"] = false
                     },
                     "https://8.8.8.8/dns-query"
@@ -155,7 +155,7 @@ public static class XrayConfigurationBuilder
             ["routing"] = new JsonObject
             {
                 ["domainStrategy"] = "IPIfNonMatch",
-                ["rules"] = TrafficRules(transportPolicy, "mir-selected-route")
+                ["rules"] = TrafficRules(trafficPolicy, "mir-selected-route")
             },
             ["inbounds"] = new JsonArray
             {
@@ -325,8 +325,8 @@ public static class XrayConfigurationBuilder
         {
             throw new InvalidOperationException("probe_port_invalid");
         }
-        var proxy = Build(profileJson, selectedRouteKey, outboundInterface);
-        var root = JsonNode.Parse(proxy.Json)?.AsObject()
+        var built = Build(profileJson, selectedRouteKey, outboundInterface);
+        var root = JsonNode.Parse(built.Json)?.AsObject()
             ?? throw new InvalidOperationException("profile_route_invalid");
         // This depends on Build placing the selected-route outbound first in "outbounds". A deep
         // clone is needed because a node can have only one parent.
@@ -433,8 +433,7 @@ public static class XrayConfigurationBuilder
 
     private static string RequiredHost(JsonElement route, string property)
     {
-        var element = route.GetProperty(property);
-        var value = element.GetString() ?? string.Empty;
+        var value = route.GetProperty(property).GetString() ?? string.Empty;
         // A value passes if it fits the host character set or parses as an IP address, which is
         // how IPv6 literals with colons get through.
         return Host.IsMatch(value) || System.Net.IPAddress.TryParse(value, out _)
