@@ -78,22 +78,22 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
     [Fact]
     public async Task SettingsShowInTheSnapshotAndOutliveTheService()
     {
-        Assert.True((await Send(new PipeRequest(1, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: true))).Snapshot.Subscription.KillSwitchEnabled);
-        Assert.False((await Send(new PipeRequest(1, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: false))).Snapshot.Subscription.KillSwitchEnabled);
-        await Send(new PipeRequest(1, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: true));
-        Assert.True((await Send(new PipeRequest(1, PipeCommandKind.SetAutoStart, AutoStartEnabled: true))).Snapshot.Subscription.AutoStartEnabled);
+        Assert.True((await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: true))).Snapshot.Subscription.KillSwitchEnabled);
+        Assert.False((await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: false))).Snapshot.Subscription.KillSwitchEnabled);
+        await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: true));
+        Assert.True((await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetAutoStart, AutoStartEnabled: true))).Snapshot.Subscription.AutoStartEnabled);
         // A coordinator started again over the same store reads both settings back.
         var restarted = host.NewCoordinator().Snapshot.Subscription;
         Assert.True(restarted.KillSwitchEnabled && restarted.AutoStartEnabled);
-        await Send(new PipeRequest(1, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: false));
+        await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetKillSwitch, KillSwitchEnabled: false));
         Assert.False(host.NewCoordinator().Snapshot.Subscription.KillSwitchEnabled);
     }
 
     [Fact]
     public async Task RouteModeTakesAutoOrARouteOfAStoredProfile()
     {
-        Assert.True((await Send(new PipeRequest(1, PipeCommandKind.SetRouteMode, RouteKey: "auto"))).Success);
-        Refused(await Send(new PipeRequest(1, PipeCommandKind.SetRouteMode, RouteKey: "nl-1")), "route_not_in_signed_profile");
+        Assert.True((await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetRouteMode, RouteKey: "auto"))).Success);
+        Refused(await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetRouteMode, RouteKey: "nl-1")), "route_not_in_signed_profile");
     }
 
     [Theory]
@@ -104,9 +104,9 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
 
     public static TheoryData<PipeRequest> NeedActivation => new()
     {
-        new PipeRequest(1, PipeCommandKind.Connect),
-        new PipeRequest(1, PipeCommandKind.Refresh),
-        new PipeRequest(1, PipeCommandKind.RedeemPromo, PromoCode: Promo),
+        new PipeRequest(PipeProtocol.Version, PipeCommandKind.Connect),
+        new PipeRequest(PipeProtocol.Version, PipeCommandKind.Refresh),
+        new PipeRequest(PipeProtocol.Version, PipeCommandKind.RedeemPromo, PromoCode: Promo),
     };
 
     [Theory]
@@ -117,7 +117,7 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
     [Fact]
     public async Task MalformedRequestIsRefusedWithTheSnapshot()
     {
-        var response = await Send(new PipeRequest(1, PipeCommandKind.SetKillSwitch));
+        var response = await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.SetKillSwitch));
         Refused(response, "kill_switch_value_required");
         Assert.NotNull(response.Snapshot);
     }
@@ -127,9 +127,9 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
     {
         var response = await Send(PipeCommandKind.GetDiagnostics);
         Assert.True(response.Success && response.Diagnostics!.Active);
-        var events = response.DiagnosticReport!.Value.GetProperty("events").GetArrayLength();
-        Assert.True(events > 0);
-        Assert.Equal(response.Diagnostics.PendingEvents, events);
+        var eventCount = response.DiagnosticReport!.Value.GetProperty("events").GetArrayLength();
+        Assert.True(eventCount > 0);
+        Assert.Equal(response.Diagnostics.PendingEvents, eventCount);
     }
 
     [Fact]
@@ -156,12 +156,12 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
     [Fact]
     public async Task ActivationRefusalsCarryTheirCodes()
     {
-        Refused(await Send(new PipeRequest(1, PipeCommandKind.Activate, new string('a', 40))), "activation_session_invalid");
-        Refused(await Send(new PipeRequest(1, PipeCommandKind.Activate, new string('a', 10))), "activation_code_invalid");
+        Refused(await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.Activate, new string('a', 40))), "activation_session_invalid");
+        Refused(await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.Activate, new string('a', 10))), "activation_code_invalid");
         host.Control.Dispose();
         try
         {
-            Refused(await Send(new PipeRequest(1, PipeCommandKind.Activate, new string('a', 40))), "control_plane_unreachable");
+            Refused(await Send(new PipeRequest(PipeProtocol.Version, PipeCommandKind.Activate, new string('a', 40))), "control_plane_unreachable");
         }
         finally
         {
@@ -192,8 +192,8 @@ public class ServicePipeTests(ServiceHost host) : IClassFixture<ServiceHost>
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ServicePaths.StateFile)!);
         File.WriteAllBytes(ServicePaths.StateFile, RandomNumberGenerator.GetBytes(96));
-        var safety = host.NewCoordinator().Snapshot;
-        Assert.True(safety.Subscription.KillSwitchEnabled && safety.Safety.ProtectionEngaged);
+        var snapshot = host.NewCoordinator().Snapshot;
+        Assert.True(snapshot.Subscription.KillSwitchEnabled && snapshot.Safety.ProtectionEngaged);
         File.Delete(ServicePaths.StateFile);
         Assert.Equal(ClientSnapshot.Initial, host.NewCoordinator().Snapshot);
     }
